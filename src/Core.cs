@@ -2,6 +2,8 @@ using System;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(PhaseSteer.Core), "PhaseSteer", "1.0.0", "PhaseSteer developers")]
+
 // Steers the phase between physics steps and rendered frames. Each frame, in LateUpdate, the mod hands
 // the time values to PhaseSteerController. The controller reads the phase
 // (Time.time - Time.fixedTime)/Time.fixedDeltaTime and nudges Time.fixedDeltaTime towards a target phase.
