@@ -9,7 +9,8 @@ using System.Reflection;
 
 namespace MelonLoader
 {
-    // Names a mod's type, name, version and author; the host finds the mod through it.
+    // Names a mod's type, name, version and author; the host finds the mod through it, and the mod's
+    // log lines carry its name.
     [AttributeUsage(AttributeTargets.Assembly)]
     public sealed class MelonInfoAttribute : Attribute
     {
@@ -17,14 +18,10 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     public abstract class MelonMod
@@ -67,10 +64,11 @@ namespace MelonLoader
                 foreach (string raw in File.ReadAllLines(path))
                 {
                     string line = raw.Trim();
+                    int eq = line.IndexOf('=');
                     if (line.StartsWith("[") && line.EndsWith("]"))
-                        section = line.Substring(1, line.Length - 2).Trim();
-                    else if (section == name && line.IndexOf('=') > 0)
-                        values[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                        section = line[1..^1].Trim();
+                    else if (section == name && eq > 0)
+                        values[line[..eq].Trim()] = line[(eq + 1)..].Trim();
                 }
             }
             return new MelonPreferences_Category(values);
