@@ -8,9 +8,13 @@ namespace PhaseSteer.Tests
     {
         private const float BaseStep = 1f / 120f;
 
+        // Engages after one integer-ratio frame and calibrates over ten.
+        private static PhaseSteerController Quick() =>
+            new PhaseSteerController { EngageAfterFrames = 1, CalibrationFrames = 10 };
+
         private static PhaseSteerController Engaged(ref float dt)
         {
-            var c = new PhaseSteerController { EngageAfterFrames = 1, CalibrationFrames = 10 };
+            var c = Quick();
             Run(c, 10, 0.5, ref dt);
             Assert.Equal(PhaseSteerController.Phase.Steering, c.Mode);
             return c;
@@ -53,15 +57,15 @@ namespace PhaseSteer.Tests
         public void Calibration_PicksTheOffsetThatFits_AndDisablesWhenNoneDoes()
         {
             float dt = BaseStep;
-            var c = new PhaseSteerController { EngageAfterFrames = 1, CalibrationFrames = 10 };
+            var c = Quick();
             Run(c, 11, -0.6, ref dt);
             Assert.Equal(0.4, c.LastPhase, 6);
 
-            c = new PhaseSteerController { EngageAfterFrames = 1, CalibrationFrames = 10 };
+            c = Quick();
             Run(c, 11, 0.01, ref dt);   // fits offsets 0 and +1 alike: the earlier wins
             Assert.Equal(0.01, c.LastPhase, 6);
 
-            c = new PhaseSteerController { EngageAfterFrames = 1, CalibrationFrames = 10 };
+            c = Quick();
             for (int i = 0; i < 5; i++)
             {
                 Run(c, 1, 0.5, ref dt);
@@ -105,7 +109,7 @@ namespace PhaseSteer.Tests
         [Fact]
         public void Release_HandsBackTheBaseStepOnlyWhenAnotherIsInPlace()
         {
-            var c = new PhaseSteerController { EngageAfterFrames = 1, CalibrationFrames = 10 };
+            var c = new PhaseSteerController();
             Assert.False(c.Release(0.01, out double restore));
             Assert.Equal(0.01, restore);
 
