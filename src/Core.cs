@@ -126,13 +126,13 @@ namespace PhaseSteer
             {
                 // An anomaly is a frame whose fixed-step count differs from the measured ratio,
                 // e.g. 3 steps when Ratio is 2.
-                bool anymaly = _stepsThisFrame != _ctl.Ratio;
+                bool anomaly = _stepsThisFrame != _ctl.Ratio;
                 bool glitchy = Math.Abs(f.UnscaledDt / _ctl.FrameEma - 1.0) > 0.12;
 
                 if (_steerOn)
                 {
                     _onFrames++;
-                    if (anymaly)
+                    if (anomaly)
                     {
                         _onAnom++;
                         // cause: pacing broke on this or the previous frame, phase near 0 or 1, or anything else
@@ -145,7 +145,7 @@ namespace PhaseSteer
                 else
                 {
                     _offFrames++;
-                    if (anymaly) _offAnom++;
+                    if (anomaly) _offAnom++;
                 }
                 _phaseSum += _ctl.LastPhase;
                 if (_ctl.LastPhase < _phaseMin) _phaseMin = _ctl.LastPhase;
